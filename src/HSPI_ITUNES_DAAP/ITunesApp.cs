@@ -508,6 +508,10 @@ namespace HSPI_ITUNES_DAAP
 
         public string PostBackProc(string page, string data, string user, int userRights)
         {
+            if (m_instance != "")
+            {
+                page += ":" + m_instance;
+            }
             if (m_playerPage != null && page == m_playerPage.PageName)
             {
                 return m_playerPage.postBackProc(page, data, user, userRights);

@@ -1,0 +1,9 @@
+namespace HSPI_ITUNES_DAAP
+{
+    /// <summary>
+    /// The plug-in's event triggers; it offers none yet.
+    /// </summary>
+    public class Triggers
+    {
+    }
+}
