@@ -143,11 +143,13 @@ namespace HomeSeerStandIn
         public void RegisterProxySpeakPlug(string plugIn, string instance)
         {
             ProxySpeaker = true;
+            Console.WriteLine("Proxy speaker: {0} {1}", plugIn, instance);
         }
 
         public void UnRegisterProxySpeakPlug(string plugIn, string instance)
         {
             ProxySpeaker = false;
+            Console.WriteLine("Proxy speaker removed: {0} {1}", plugIn, instance);
         }
 
         public int NewDeviceRef(string name)

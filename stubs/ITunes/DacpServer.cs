@@ -87,6 +87,7 @@ namespace ITunesStandIn
                         if (query["pairing-guid"] == "0x" + m_pairingGuid)
                         {
                             m_sessions.Add(++m_nextSession);
+                        Console.WriteLine("Session {0} logged in", m_nextSession);
                             body = Container("mlog", Int("mstt", 200), Int("mlid", m_nextSession));
                         }
                         else
@@ -104,6 +105,7 @@ namespace ITunesStandIn
                         {
                             case "/logout":
                                 m_sessions.Remove(session);
+                            Console.WriteLine("Session {0} logged out", session);
                                 break;
                             case "/update":
                                 body = Container("mupd", Int("mstt", 200), Int("musr", m_revision));
