@@ -54,7 +54,12 @@ namespace HSPI_ITUNES_DAAP
                 foreach (ARecord address in addresses)
                 {
                     Logger.LogDebug("iTunes found: " + srv.Name + " at " + address.Address + ":" + srv.Port);
-                    ITunesAdded?.Invoke(this, srv.Name.Labels[0], address.Address, srv.Port);
+                    // Answers arrive on each interface's own thread; one at a time, a handler that
+                    // logs in sees the login of the one before.
+                    lock (this)
+                    {
+                        ITunesAdded?.Invoke(this, srv.Name.Labels[0], address.Address, srv.Port);
+                    }
                 }
             }
         }
