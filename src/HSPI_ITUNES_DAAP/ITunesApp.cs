@@ -208,7 +208,7 @@ namespace HSPI_ITUNES_DAAP
                 var page = PLUGIN_IN_NAME_SHORT.ToLower() + "config";
 
                 // Page objects are keyed by the name plus ":instance", while HomeSeer registers
-                // the bare name. GetPagePlugin appends the instance to match them.
+                // the bare name. GetPagePlugin and PostBackProc append the instance to match them.
                 m_configPage = new WebConfig(page + (m_instance != "" ? ":" + m_instance : ""));
                 m_hs.RegisterPage(page, PLUGIN_IN_NAME_SHORT, m_instance);
 
