@@ -172,7 +172,7 @@ namespace HSPI_ITUNES_DAAP.Tests
         }
 
         [Fact]
-        public void ITunesGone_PollingStopsAfterFiveFailuresAndDropsTheSession()
+        public void ITunesGone_PollingStopsAfterFiveFailures_SpeakersShowUnknown_DiscoveryLogsInAgain()
         {
             using (var rig = new Rig())
             {
@@ -180,6 +180,8 @@ namespace HSPI_ITUNES_DAAP.Tests
                 rig.ITunes.Dispose();
                 rig.HomeSeer.WaitFor("Update Thread Killed!");
                 rig.HomeSeer.WaitFor("Status update Thread Killed!");
+                rig.Page("itunesdaapconfig", "form=host&host=127.0.0.1");
+                rig.WaitDevice("Kitchen", 2, "-1000");
                 rig.ITunes = rig.StartITunes("iTunes", "127.0.0.1", rig.ITunesPort);
                 rig.ITunes.WaitFor("Session 101 logged in");
             }
