@@ -90,33 +90,33 @@ namespace HSPI_ITUNES_DAAP
             ContentNode status = Fetch("/ctrl-int/1/playstatusupdate", "revision-number=1");
             if ((byte)status.GetChild("dacp.state").Value != Status.STATE_PLAYING)
             {
-                Control("playpause");
+                Control("playpause", "");
             }
         }
 
         public void ControlPause()
         {
-            Control("pause");
+            Control("pause", "");
         }
 
         public void ControlPrev()
         {
-            Control("previtem");
+            Control("previtem", "");
         }
 
         public void ControlNext()
         {
-            Control("nextitem");
+            Control("nextitem", "");
         }
 
         public void ControlShuffle(int state)
         {
-            Control("setproperty?dacp.shufflestate=" + state);
+            Control("setproperty", "dacp.shufflestate=" + state);
         }
 
         public void ControlRepeat(int state)
         {
-            Control("setproperty?dacp.repeatstate=" + state);
+            Control("setproperty", "dacp.repeatstate=" + state);
         }
 
         public double GetMasterVolume()
@@ -126,7 +126,7 @@ namespace HSPI_ITUNES_DAAP
 
         public void SetMasterVolume(double volume)
         {
-            Control("setproperty?dmcp.volume=" + Math.Round(volume));
+            Control("setproperty", "dmcp.volume=" + Math.Round(volume));
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace HSPI_ITUNES_DAAP
         /// </summary>
         public void SetSpeakers(List<Speaker> speakers)
         {
-            Control("setspeakers?speaker-id=" + string.Join(",", speakers.Where(s => s.Active).Select(SpeakerId)));
+            Control("setspeakers", "speaker-id=" + string.Join(",", speakers.Where(s => s.Active).Select(SpeakerId)));
         }
 
         /// <summary>
@@ -191,7 +191,7 @@ namespace HSPI_ITUNES_DAAP
 
         private void SetRelativeVolume(Speaker speaker)
         {
-            Control("setproperty?dmcp.volume=" + Math.Round(speaker.RelativeVolume) + "&include-speaker-id=" + SpeakerId(speaker));
+            Control("setproperty", "dmcp.volume=" + Math.Round(speaker.RelativeVolume) + "&include-speaker-id=" + SpeakerId(speaker));
         }
 
         private static string SpeakerId(Speaker speaker)
@@ -199,10 +199,9 @@ namespace HSPI_ITUNES_DAAP
             return speaker.IsLocalSpeaker() ? "0" : "0x" + speaker.GetIdAsHex();
         }
 
-        private void Control(string command)
+        private void Control(string command, string query)
         {
-            string[] parts = command.Split(new[] { '?' }, 2);
-            m_fetcher.Fetch("/ctrl-int/1/" + parts[0], parts.Length > 1 ? parts[1] : "");
+            m_fetcher.Fetch("/ctrl-int/1/" + command, query);
         }
 
         private ContentNode Fetch(string path, string query)

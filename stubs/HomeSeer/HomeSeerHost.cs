@@ -156,12 +156,13 @@ namespace HomeSeerStandIn
         {
             lock (m_lock)
             {
-                var device = new DeviceClass(m_nextRef++);
+                var dvRef = m_nextRef++;
+                var device = new DeviceClass(dvRef);
                 device.set_Name(this, name);
-                m_devices.Add(device.get_Ref(this), device);
-                m_statusPairs[device.get_Ref(this)] = new List<VSPair>();
-                m_graphicPairs[device.get_Ref(this)] = new List<VGPair>();
-                return device.get_Ref(this);
+                m_devices.Add(dvRef, device);
+                m_statusPairs[dvRef] = new List<VSPair>();
+                m_graphicPairs[dvRef] = new List<VGPair>();
+                return dvRef;
             }
         }
 
@@ -246,15 +247,13 @@ namespace HomeSeerStandIn
         }
 
         /// <summary>
-        /// The labels of a device's controls: a button's status, a range's prefix + "(value)" +
-        /// suffix.
+        /// The labels of a device's controls.
         /// </summary>
         public List<string> ControlLabels(int dvRef)
         {
             lock (m_lock)
             {
-                return m_statusPairs[dvRef].Where(p => p.ControlStatus != ePairStatusControl.Status)
-                    .Select(p => p.PairType == VSVGPairType.Range ? p.RangeStatusPrefix + "(value)" + p.RangeStatusSuffix : p.Status).ToList();
+                return ControlPairs(dvRef).Select(Label).ToList();
             }
         }
 
@@ -265,15 +264,22 @@ namespace HomeSeerStandIn
         {
             lock (m_lock)
             {
-                var labels = ControlLabels(dvRef);
-                var index = labels.FindIndex(l => string.Equals(l, label, matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase));
-                if (index < 0)
-                {
-                    return null;
-                }
-                var pair = m_statusPairs[dvRef].Where(p => p.ControlStatus != ePairStatusControl.Status).ElementAt(index);
-                return new CAPIControl { Ref = dvRef, Label = labels[index], ControlType = pair.Render, ControlValue = pair.Value };
+                var pair = ControlPairs(dvRef).FirstOrDefault(p => string.Equals(Label(p), label, matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase));
+                return pair == null ? null : new CAPIControl { Ref = dvRef, Label = Label(pair), ControlType = pair.Render, ControlValue = pair.Value };
             }
+        }
+
+        private IEnumerable<VSPair> ControlPairs(int dvRef)
+        {
+            return m_statusPairs[dvRef].Where(p => p.ControlStatus != ePairStatusControl.Status);
+        }
+
+        /// <summary>
+        /// A button's label is its status; a range's is its prefix + "(value)" + suffix.
+        /// </summary>
+        private static string Label(VSPair pair)
+        {
+            return pair.PairType == VSVGPairType.Range ? pair.RangeStatusPrefix + "(value)" + pair.RangeStatusSuffix : pair.Status;
         }
 
         public void CAPIControlHandler(CAPIControl control)
