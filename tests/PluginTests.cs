@@ -167,6 +167,7 @@ namespace HSPI_ITUNES_DAAP.Tests
                 rig.ITunes = rig.StartITunes("iTunes", "127.0.0.1", rig.ITunesPort);
                 rig.WaitDevice("Root", 3, "Connected to 127.0.0.1:" + rig.ITunesPort);
                 rig.WaitDevice("Track", 3, "Morning Light");
+                rig.WaitDevice("Master Volume", 2, "50");
                 Assert.Single(rig.ITunes.Lines(), l => l.Contains("logged in"));
             }
         }

@@ -302,6 +302,9 @@ namespace HSPI_ITUNES_DAAP
             if (!IsLoggedToITunes() && savedHost == ip.ToString())
             {
                 LogInToITunes();
+                // As after SetITunesServer, the poll brings the master volume and the speaker
+                // devices in line with the player just logged in to.
+                PollDevicesAndSpeakers();
             }
         }
 
@@ -881,8 +884,9 @@ namespace HSPI_ITUNES_DAAP
                 {
                     var devName = "Root";
                     m_rootDev = CreateDevice(devName, "root", 99, false, true);
-                    SetRootDevStatus();
                 }
+                // Written for a found root too, which still holds the text of the last run.
+                SetRootDevStatus();
                 if (m_statusDev == null)
                 {
                     m_statusDev = CreateDevice("Status", "status", 1, true);
@@ -1337,15 +1341,15 @@ namespace HSPI_ITUNES_DAAP
 
             m_hs.SpeakProxy(device, text, wait, host);
             // Only one resume thread runs at a time. A call that finds one running starts none and
-            // leaves the resume to that thread.
+            // leaves the resume to that thread. The flag is set before the thread starts, so a call
+            // right after this one already sees it.
             if (resumePlay && !m_resumePlayThreadRunning)
             {
+                m_resumePlayThreadRunning = true;
                 new Thread(() =>
                 {
                     try
                     {
-                        m_resumePlayThreadRunning = true;
-
                         // wait while it's still busy speaking
                         while (m_hs.IsSpeakerBusy(host))
                         {

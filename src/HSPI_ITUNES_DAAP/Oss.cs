@@ -56,6 +56,8 @@ namespace HSPI_ITUNES_DAAP
 						{ 
 							writer.Write(urlEncodedData, 0, urlEncodedData.Length); 						
 						}
+						// The post is sent, and its connection released, once the response is read.
+						request.GetResponse().Close();
 					}						
 				}
 				catch (Exception)

@@ -40,7 +40,7 @@ namespace HSPI_ITUNES_DAAP
         private static int MAX_FAILURES = 5;
         private static int UNKNOWN_STATUS = -1;
 
-        protected bool m_stopThread;
+        protected volatile bool m_stopThread;
         private long m_databaseId;
         private long m_playlistId;
         private long m_containerItemId;
@@ -66,6 +66,8 @@ namespace HSPI_ITUNES_DAAP
         private Thread m_updateThread;
         private Thread m_playStatusUpdateThread;
         private Image m_coverCache;
+        private readonly object m_coverLock = new object();
+        private int m_coverRequest;
 
         private long m_revision = 1;
         private long m_playStatusRevision = 1;
@@ -115,7 +117,7 @@ namespace HSPI_ITUNES_DAAP
 
                     Logger.LogError(string.Format("Exception in update thread, try#{0}: {1}", m_failures, ex.Message));
                     Logger.LogDebug("Stack: " + ex.StackTrace);
-                    m_failures++;
+                    Interlocked.Increment(ref m_failures);
 
                     // The failure count is shared by both loops, so more than five failures in
                     // total stop both and clear the session id.
@@ -154,7 +156,7 @@ namespace HSPI_ITUNES_DAAP
 
                     Logger.LogError(string.Format("Exception in play status update thread, try#{0}: {1}", m_failures, ex.Message));
                     Logger.LogDebug("Stack: " + ex.StackTrace);
-                    m_failures++;
+                    Interlocked.Increment(ref m_failures);
 
                     if (m_failures > MAX_FAILURES)
                     {
@@ -260,11 +262,17 @@ namespace HSPI_ITUNES_DAAP
                 m_trackAlbum = newTrackAlbum;
                 m_trackGenre = newTrackGenre;
                 // The old image is disposed and cleared first; otherwise FetchCover would see a
-                // cached cover and skip the fetch.
-                if (m_coverCache != null)
+                // cached cover and skip the fetch. Under the lock no fetch thread is using the
+                // image, and the new request number makes a fetch still running for an earlier
+                // track drop its cover.
+                lock (m_coverLock)
                 {
-                    m_coverCache.Dispose();
-                    m_coverCache = null;
+                    m_coverRequest++;
+                    if (m_coverCache != null)
+                    {
+                        m_coverCache.Dispose();
+                        m_coverCache = null;
+                    }
                 }
                 FetchCover();
                 if (TrackUpdated != null)
@@ -296,15 +304,25 @@ namespace HSPI_ITUNES_DAAP
             // from here.
             if (m_coverCache == null)
             {
+                int request = m_coverRequest;
                 // Fetched on its own thread so the status loop is not held up; a failure is only
                 // logged and no event is raised.
                 new Thread(() =>
                 {
                     try
                     {
-                        m_coverCache = m_fetcher.FetchImage("/ctrl-int/1/nowplayingartwork", "mw=320&mh=320", null, 0);
-                        if (CoverUpdated != null)
-                            CoverUpdated(this, m_coverCache);
+                        Image cover = m_fetcher.FetchImage("/ctrl-int/1/nowplayingartwork", "mw=320&mh=320", null, 0);
+                        lock (m_coverLock)
+                        {
+                            if (request != m_coverRequest)
+                            {
+                                cover.Dispose();
+                                return;
+                            }
+                            m_coverCache = cover;
+                            if (CoverUpdated != null)
+                                CoverUpdated(this, m_coverCache);
+                        }
                     }
                     catch (Exception ex)
                     {
