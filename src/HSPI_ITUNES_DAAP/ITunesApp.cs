@@ -672,7 +672,7 @@ namespace HSPI_ITUNES_DAAP
                                 if (newMasterVolume != masterVolume)
                                 {
                                     m_hs.SetDeviceValueByRef(m_masterVolumeDev.get_Ref(m_hs), (int)newMasterVolume, true);
-                                    m_playerPage.OnVoumeUpdated((int)newMasterVolume);                        
+                                    m_playerPage.OnVolumeUpdated((int)newMasterVolume);                        
                                 }                              
                             }
                             m_playerPage.OnSpeakersUpdated();
@@ -772,7 +772,7 @@ namespace HSPI_ITUNES_DAAP
 
                 // When not logged in, masterVolume stays 0, so the master device shows 0.
                 m_hs.SetDeviceValueByRef(m_masterVolumeDev.get_Ref(m_hs), masterVolume, true);
-                m_playerPage.OnVoumeUpdated((int)masterVolume);
+                m_playerPage.OnVolumeUpdated((int)masterVolume);
                 m_playerPage.OnSpeakersUpdated();
             }
             catch (Exception ex)

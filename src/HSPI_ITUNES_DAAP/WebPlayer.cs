@@ -51,7 +51,7 @@ namespace HSPI_ITUNES_DAAP
             m_coverPath = path;
         }
 
-        public void OnVoumeUpdated(int volume)
+        public void OnVolumeUpdated(int volume)
         {
             m_volume = volume;
         }
