@@ -217,10 +217,10 @@ namespace HSPI_ITUNES_DAAP
 
             // These hold the previous ids, because ExtractNowPlaying writes the new ids straight
             // into the fields; the comparison below is old against new.
-            long newDatabaseId = m_databaseId;
-            long newPlaylistId = m_playlistId;
-            long newContainerItemId = m_containerItemId;
-            long newTrackId = m_trackId;
+            long previousDatabaseId = m_databaseId;
+            long previousPlaylistId = m_playlistId;
+            long previousContainerItemId = m_containerItemId;
+            long previousTrackId = m_trackId;
 
             string newTrackName = "";
             string newTrackArtist = "";
@@ -254,7 +254,7 @@ namespace HSPI_ITUNES_DAAP
                     StateUpdated(this, m_playStatus, m_repeatStatus, m_shuffleStatus);
                 }
             }
-            if ((m_trackId != newTrackId) || (m_containerItemId != newContainerItemId) || (m_playlistId != newPlaylistId) || (m_databaseId != newDatabaseId))
+            if ((m_trackId != previousTrackId) || (m_containerItemId != previousContainerItemId) || (m_playlistId != previousPlaylistId) || (m_databaseId != previousDatabaseId))
             {
                 updateMask |= UPDATE_TRACK;
                 m_trackName = newTrackName;
