@@ -882,8 +882,7 @@ namespace HSPI_ITUNES_DAAP
                 // loop.
                 if (m_rootDev == null)
                 {
-                    var devName = "Root";
-                    m_rootDev = CreateDevice(devName, "root", 99, false, true);
+                    m_rootDev = CreateDevice("Root", "root", 99, false, true);
                 }
                 // Written for a found root too, which still holds the text of the last run.
                 SetRootDevStatus();
