@@ -51,8 +51,7 @@ namespace HSPI_ITUNES_DAAP
 						request.Method = "POST";
 						request.ContentType = "application/x-www-form-urlencoded";
 						request.ContentLength = urlEncodedData.Length;	
-						Stream writer = request.GetRequestStream(); 
-						using (writer)
+						using (Stream writer = request.GetRequestStream())
 						{ 
 							writer.Write(urlEncodedData, 0, urlEncodedData.Length); 						
 						}
