@@ -246,7 +246,7 @@ namespace HSPI_ITUNES_DAAP
                 if (String.IsNullOrEmpty(m_instance))
                 {
                     page = PLUGIN_IN_NAME_SHORT.ToLower() + "forum";
-                    m_forumPage = new WebRedirect(page, "http://board.homeseer.com/forumdisplay.php?f=" + "1147");
+                    m_forumPage = new WebRedirect(page, "http://board.homeseer.com/forumdisplay.php?f=1147");
                     m_hs.RegisterPage(page, PLUGIN_IN_NAME_SHORT, m_instance);
 
                     wpd = new WebPageDesc();
