@@ -56,7 +56,7 @@ namespace HSPI_ITUNES_DAAP
         private int m_playStatus = UNKNOWN_STATUS;
         private long m_rating = -1;
 
-        private Dmap.ContentFetcher m_fetcher;
+        private ContentFetcher m_fetcher;
 
         private string m_trackName = "";
         private string m_trackArtist = "";
@@ -76,7 +76,7 @@ namespace HSPI_ITUNES_DAAP
         /// The threads are created here but only run after Start; a Thread object cannot be started
         /// twice.
         /// </summary>
-        public Status(Dmap.ContentFetcher fetcher)
+        public Status(ContentFetcher fetcher)
         {
             m_fetcher = fetcher;          
             m_updateThread = new Thread(Update);
